@@ -111,7 +111,7 @@ namespace DalraVan
                     return;
                 }
 
-                if (packageMode == PackageExecutionMode.PackagedStore)
+                if (packageMode == PackageExecutionMode.Packaged)
                 {
                     // This key is not among the update-failure keys, so no warning dialog follows
                     // this outcome.
@@ -126,9 +126,9 @@ namespace DalraVan
                     outcome = await LauncherStartupUpdateFlow.RunAsync(
                         startupLanguage,
                         cancellationToken: default,
-                        setStatus: SetSplashStatus,
-                        hideSplash: HideSplash,
-                        showSplash: ShowSplash);
+                        reportStatus: SetSplashStatus,
+                        beforeUserPrompt: HideSplash,
+                        afterUserPrompt: ShowSplash);
                 }
             }
             catch (Exception ex)

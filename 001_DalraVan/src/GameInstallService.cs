@@ -85,24 +85,8 @@ internal sealed class GameInstallService : IDisposable
                 Directory.Delete(stagingRoot, recursive: true);
             Directory.CreateDirectory(stagingRoot);
 
-            var manifestBytes = await DownloadSmallFileAsync(
-                _configuration.ResolveManifestUri(),
-                4 * 1024 * 1024,
-                cancellationToken).ConfigureAwait(false);
-            var signatureBytes = await DownloadSmallFileAsync(
-                _configuration.ResolveSignatureUri(),
-                16 * 1024,
-                cancellationToken).ConfigureAwait(false);
-
-            // Every path, size and hash used below comes from this verified manifest. The platform
-            // is fixed to "win-x64".
-            var manifest = SignedManifestVerifier.VerifyManifest(
-                manifestBytes,
-                signatureBytes,
-                _profile.ManifestKeyId,
-                _profile.ManifestPublicKeySpkiBase64,
-                _profile.GameCode,
-                "win-x64");
+            // Every path, size and hash used below comes from this verified manifest.
+            var manifest = await DownloadVerifiedManifestAsync(cancellationToken).ConfigureAwait(false);
 
             long totalBytes = 0;
             var requiredFiles = new List<ManifestFileRecord>();
@@ -296,21 +280,7 @@ internal sealed class GameInstallService : IDisposable
         var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(installRoot));
         try
         {
-            var manifestBytes = await DownloadSmallFileAsync(
-                _configuration.ResolveManifestUri(),
-                4 * 1024 * 1024,
-                cancellationToken).ConfigureAwait(false);
-            var signatureBytes = await DownloadSmallFileAsync(
-                _configuration.ResolveSignatureUri(),
-                16 * 1024,
-                cancellationToken).ConfigureAwait(false);
-            var manifest = SignedManifestVerifier.VerifyManifest(
-                manifestBytes,
-                signatureBytes,
-                _profile.ManifestKeyId,
-                _profile.ManifestPublicKeySpkiBase64,
-                _profile.GameCode,
-                "win-x64");
+            var manifest = await DownloadVerifiedManifestAsync(cancellationToken).ConfigureAwait(false);
 
             var missing = 0;
             var mismatched = 0;
@@ -381,21 +351,7 @@ internal sealed class GameInstallService : IDisposable
         CancellationToken cancellationToken = default)
     {
         var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(installRoot));
-        var manifestBytes = await DownloadSmallFileAsync(
-            _configuration.ResolveManifestUri(),
-            4 * 1024 * 1024,
-            cancellationToken).ConfigureAwait(false);
-        var signatureBytes = await DownloadSmallFileAsync(
-            _configuration.ResolveSignatureUri(),
-            16 * 1024,
-            cancellationToken).ConfigureAwait(false);
-        var manifest = SignedManifestVerifier.VerifyManifest(
-            manifestBytes,
-            signatureBytes,
-            _profile.ManifestKeyId,
-            _profile.ManifestPublicKeySpkiBase64,
-            _profile.GameCode,
-            "win-x64");
+        var manifest = await DownloadVerifiedManifestAsync(cancellationToken).ConfigureAwait(false);
 
         // Uses the same mismatch test as the planning pass in InstallAsync, without its size cap
         // or overflow check.
@@ -412,6 +368,29 @@ internal sealed class GameInstallService : IDisposable
         }
 
         return total;
+    }
+
+    /// <summary>
+    /// Downloads the manifest and its signature and verifies them with this profile's key id,
+    /// public key and game code. The platform is fixed to "win-x64".
+    /// </summary>
+    internal async Task<VerifiedGameManifest> DownloadVerifiedManifestAsync(CancellationToken cancellationToken)
+    {
+        var manifestBytes = await DownloadSmallFileAsync(
+            _configuration.ResolveManifestUri(),
+            4 * 1024 * 1024,
+            cancellationToken).ConfigureAwait(false);
+        var signatureBytes = await DownloadSmallFileAsync(
+            _configuration.ResolveSignatureUri(),
+            16 * 1024,
+            cancellationToken).ConfigureAwait(false);
+        return SignedManifestVerifier.VerifyManifest(
+            manifestBytes,
+            signatureBytes,
+            _profile.ManifestKeyId,
+            _profile.ManifestPublicKeySpkiBase64,
+            _profile.GameCode,
+            "win-x64");
     }
 
     /// <summary>
@@ -566,3 +545,11 @@ internal sealed class GameInstallService : IDisposable
             _httpClient.Dispose();
     }
 }
+
+internal sealed record GameInstallVerificationResult(
+    bool Complete,
+    int TotalFiles,
+    int VerifiedFiles,
+    int MissingFiles,
+    int MismatchedFiles,
+    string? ErrorMessage);

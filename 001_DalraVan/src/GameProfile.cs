@@ -39,3 +39,8 @@ internal sealed record GameProfile(
 
     internal GameGraphicsProfile EffectiveGraphicsProfile => GraphicsProfile ?? GameGraphicsProfile.Default;
 }
+
+internal enum GameLaunchProtocol
+{
+    NamedPipeTokenHandshake
+}

@@ -27,15 +27,11 @@ internal static class GameProfileRegistry
         NotConfiguredMessageKey: null,
         GraphicsProfile: new GameGraphicsProfile(
             SupportedApis: GraphicsApiSupport.D3D11 | GraphicsApiSupport.D3D12,
-            DefaultApi: GraphicsApi.D3D11,
-            DxvkMappedApi: GraphicsApi.D3D11,
-            MinimumD3DFeatureLevel: D3DFeatureLevel.Level_11_0,
-            D3D12MinimumVideoMemoryMegabytes: 1536,
-            SupportsAnisotropicFilterCapOverride: false,
-            DefaultWindowedWidth: 1280,
-            DefaultWindowedHeight: 720,
-            NativeD3D12MapsToD3D11: false,
-            RestartForGraphicsApiChange: true)
+            BuiltInDefaultApi: GraphicsApi.D3D11,
+            MinimumOptimalFeatureLevel: D3DFeatureLevel.Level_11_0,
+            MinimumOptimalVramMb: 1536,
+            CompatibilityWidth: 1280,
+            CompatibilityHeight: 720)
     );
 
 	/// <summary>
@@ -59,15 +55,11 @@ internal static class GameProfileRegistry
         NotConfiguredMessageKey: "RaceApiNotConfigured",
         GraphicsProfile: new GameGraphicsProfile(
             SupportedApis: GraphicsApiSupport.D3D11 | GraphicsApiSupport.D3D12,
-            DefaultApi: GraphicsApi.D3D12,
-            DxvkMappedApi: GraphicsApi.D3D12,
-            MinimumD3DFeatureLevel: D3DFeatureLevel.Level_11_0,
-            D3D12MinimumVideoMemoryMegabytes: 1536,
-            SupportsAnisotropicFilterCapOverride: true,
-            DefaultWindowedWidth: 1280,
-            DefaultWindowedHeight: 720,
-            NativeD3D12MapsToD3D11: false,
-            RestartForGraphicsApiChange: true),
+            BuiltInDefaultApi: GraphicsApi.D3D12,
+            MinimumOptimalFeatureLevel: D3DFeatureLevel.Level_11_0,
+            MinimumOptimalVramMb: 1536,
+            CompatibilityWidth: 1280,
+            CompatibilityHeight: 720),
 		ApiLaunchArgumentName: "--rensavia-race-api");
 
     /// <summary>

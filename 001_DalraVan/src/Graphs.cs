@@ -60,7 +60,7 @@ internal static class GraphicsCompatibilityService
         var args = new List<string>();
 
         // An API flag is added only when the choice differs from the game's built-in default, so a
-        // default or Auto choice adds none.
+        // default or None choice adds none.
         if (selectedApi != gfx.BuiltInDefaultApi)
         {
             if (selectedApi == GraphicsApi.D3D12) args.Add("-force-d3d12");
@@ -96,10 +96,10 @@ internal static class GraphicsCompatibilityService
     private static GraphicsLaunchPlan BuildCompatibilityPlan(GameGraphicsProfile gfx, HardwareGraphicsInfo hw, string reason)
     {
         var args = new List<string>();
-        var api = GraphicsApi.Auto;
+        var api = GraphicsApi.None;
 
         // When detection failed, SupportsD3D11 cannot be relied on, so D3D11 is still forced if
-        // the game supports it; otherwise the API stays Auto and no API flag is added.
+        // the game supports it; otherwise the API stays None and no API flag is added.
         if (gfx.SupportedApis.HasFlag(GraphicsApiSupport.D3D11) && (hw.SupportsD3D11 || !hw.IsDetectionSucceeded))
         {
             api = GraphicsApi.D3D11;
@@ -156,3 +156,9 @@ internal sealed record GraphicsLaunchPlan(
     bool Fullscreen,
     IReadOnlyList<string> Arguments,
     string Reason);
+
+internal enum GraphicsCompatibilityTier
+{
+    Optimal,
+    Compatibility
+}

@@ -46,3 +46,21 @@ internal sealed record HardwareGraphicsInfo(
         NativeScreenHeight: 0,
         DiagnosticNote: "Hardware detection failed or unavailable.");
 }
+
+/// <summary>
+/// Direct3D feature levels with Direct3D's own values, so a lower level compares lower.
+/// </summary>
+internal enum D3DFeatureLevel
+{
+    Unknown = 0,
+    Level_9_1 = 0x9100,
+    Level_9_2 = 0x9200,
+    Level_9_3 = 0x9300,
+    Level_10_0 = 0xa000,
+    Level_10_1 = 0xa100,
+    Level_11_0 = 0xb000,
+    Level_11_1 = 0xb100,
+    Level_12_0 = 0xc000,
+    Level_12_1 = 0xc100,
+    Level_12_2 = 0xc200
+}

@@ -45,4 +45,21 @@ namespace DalraVan
         public bool? GuncellemeGerekli { get; set; }
         public bool? OyunaGirisIzni { get; set; }
     }
+
+    /// <summary>
+    /// Result of an account call. StatusCode 0 means no HTTP answer arrived; Message then holds the
+    /// transport error.
+    /// </summary>
+    internal sealed record ApiCallResult(
+        bool Success,
+        int StatusCode,
+        string? Code,
+        string? Message,
+        string? AccessToken = null,
+        string? RefreshToken = null,
+        int ExpiresIn = 0,
+        string? Username = null)
+    {
+        public bool HasSessionTokens => !string.IsNullOrWhiteSpace(AccessToken) && !string.IsNullOrWhiteSpace(RefreshToken);
+    }
 }

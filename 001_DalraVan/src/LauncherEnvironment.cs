@@ -232,4 +232,17 @@ namespace DalraVan
             return false;
         }
     }
+
+    public enum PackageExecutionMode
+    {
+        Unpackaged,
+        Packaged,
+        DetectionError
+    }
+
+    public sealed record GameDirectoryResult(
+        bool Success,
+        string? Path,
+        PackageExecutionMode Mode,
+        string? ErrorMessage = null);
 }

@@ -22,7 +22,7 @@ internal static class LauncherManifestVerifier
     /// <summary>
     /// Upper-case hex is rejected, so manifests must write hashes in lower case.
     /// </summary>
-    private static readonly Regex LowerSha256Pattern = new(
+    internal static readonly Regex LowerSha256Pattern = new(
         "^[0-9a-f]{64}$",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
@@ -38,7 +38,7 @@ internal static class LauncherManifestVerifier
     /// These options are shared by manifest and envelope parsing. A manifest needs only root, files
     /// array and file object (depth 3), so 16 leaves room while bounding nesting.
     /// </summary>
-    private static readonly JsonDocumentOptions StrictJsonOptions = new()
+    internal static readonly JsonDocumentOptions StrictJsonOptions = new()
     {
         AllowTrailingCommas = false,
         CommentHandling = JsonCommentHandling.Disallow,
@@ -200,7 +200,7 @@ internal static class LauncherManifestVerifier
             signatureAlgorithm);
     }
 
-    private static void ParseAndVerifySignature(
+    internal static void ParseAndVerifySignature(
         ReadOnlySpan<byte> manifestBytes,
         ReadOnlySpan<byte> signatureEnvelopeBytes,
         string? customPublicKeySpkiBase64 = null,
@@ -260,7 +260,7 @@ internal static class LauncherManifestVerifier
         }
     }
 
-    private static void ValidatePackageUrl(string url)
+    internal static void ValidatePackageUrl(string url)
     {
         if (string.IsNullOrWhiteSpace(url))
         {
@@ -288,7 +288,7 @@ internal static class LauncherManifestVerifier
         }
     }
 
-    private static void ValidateManifestPath(string path)
+    internal static void ValidateManifestPath(string path)
     {
         if (string.IsNullOrWhiteSpace(path) || path.Length > MaximumPathLength)
         {
@@ -327,7 +327,7 @@ internal static class LauncherManifestVerifier
         }
     }
 
-    private static string GetRequiredString(JsonElement element, string propertyName)
+    internal static string GetRequiredString(JsonElement element, string propertyName)
     {
         if (!element.TryGetProperty(propertyName, out var prop) || prop.ValueKind != JsonValueKind.String)
         {
@@ -354,7 +354,7 @@ internal static class LauncherManifestVerifier
         return prop.GetBoolean();
     }
 
-    private static long GetRequiredInt64(JsonElement element, string propertyName)
+    internal static long GetRequiredInt64(JsonElement element, string propertyName)
     {
         // TryGetInt64 fails for fractional numbers such as 1.5 and for values outside the Int64
         // range.

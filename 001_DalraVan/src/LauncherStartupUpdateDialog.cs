@@ -390,24 +390,23 @@ internal static class LauncherStartupUpdateDialog
     /// WPF requires WindowStyle.None when AllowsTransparency is set. The transparent background
     /// lets the rounded border show its corners, and the height follows the content.
     /// </summary>
-    private static Window CreateWindow(string title, double width)
+    internal static Window CreateWindow(string title, double width, Window? window = null)
     {
-        var window = new Window
-        {
-            Title = title,
-            Width = width,
-            SizeToContent = SizeToContent.Height,
-            WindowStartupLocation = WindowStartupLocation.CenterScreen,
-            ResizeMode = ResizeMode.NoResize,
-            WindowStyle = WindowStyle.None,
-            Background = Brushes.Transparent,
-            AllowsTransparency = true,
-            ShowInTaskbar = false
-        };
+        // A window passed in, such as a derived launcher window, gets the same style.
+        window ??= new Window();
+        window.Title = title;
+        window.Width = width;
+        window.SizeToContent = SizeToContent.Height;
+        window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        window.ResizeMode = ResizeMode.NoResize;
+        window.WindowStyle = WindowStyle.None;
+        window.Background = Brushes.Transparent;
+        window.AllowsTransparency = true;
+        window.ShowInTaskbar = false;
         return window;
     }
 
-    private static StackPanel CreateRootPanel(Window window, out Border root)
+    internal static StackPanel CreateRootPanel(Window window, out Border root)
     {
         root = new Border
         {
@@ -420,7 +419,7 @@ internal static class LauncherStartupUpdateDialog
         return new StackPanel();
     }
 
-    private static void AddHeader(StackPanel panel, string text)
+    internal static void AddHeader(StackPanel panel, string text)
     {
         panel.Children.Add(new TextBlock
         {
@@ -432,7 +431,7 @@ internal static class LauncherStartupUpdateDialog
         });
     }
 
-    private static void AddTitle(StackPanel panel, string text)
+    internal static void AddTitle(StackPanel panel, string text)
     {
         panel.Children.Add(new TextBlock
         {
@@ -444,7 +443,7 @@ internal static class LauncherStartupUpdateDialog
         });
     }
 
-    private static void AddBody(StackPanel panel, string text, Color? color = null, double fontSize = 13)
+    internal static void AddBody(StackPanel panel, string text, Color? color = null, double fontSize = 13)
     {
         panel.Children.Add(new TextBlock
         {
@@ -472,7 +471,7 @@ internal static class LauncherStartupUpdateDialog
         });
     }
 
-    private static StackPanel CreateButtonsPanel()
+    internal static StackPanel CreateButtonsPanel()
     {
         return new StackPanel
         {
@@ -482,7 +481,7 @@ internal static class LauncherStartupUpdateDialog
         };
     }
 
-    private static Button CreatePrimaryButton(string content, double width)
+    internal static Button CreatePrimaryButton(string content, double width)
     {
         return new Button
         {
@@ -497,7 +496,7 @@ internal static class LauncherStartupUpdateDialog
         };
     }
 
-    private static Button CreateSecondaryButton(string content, double width)
+    internal static Button CreateSecondaryButton(string content, double width)
     {
         return new Button
         {
@@ -515,5 +514,5 @@ internal static class LauncherStartupUpdateDialog
     /// <summary>
     /// Shows one decimal in the current culture, so 1_572_864 bytes gives "1.5 MB".
     /// </summary>
-    private static string FormatMb(long bytes) => $"{bytes / 1_048_576.0:F1} MB";
+    internal static string FormatMb(long bytes) => $"{bytes / 1_048_576.0:F1} MB";
 }

@@ -570,7 +570,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var config = UpdateConfiguration.FromEnvironment();
+            var config = UpdateConfiguration.FromEnvironment(_gameProfile);
             using var installer = new GameInstallService(config, profile: _gameProfile);
             return await installer.VerifyInstallAsync(installRoot);
         }
@@ -594,7 +594,7 @@ public partial class MainWindow : Window
         var sizeBytes = 0L;
         try
         {
-            var config = UpdateConfiguration.FromEnvironment();
+            var config = UpdateConfiguration.FromEnvironment(_gameProfile);
             using var installer = new GameInstallService(config, profile: _gameProfile);
             sizeBytes = await installer.GetSignedPackageSizeAsync(installRoot);
         }
@@ -609,8 +609,8 @@ public partial class MainWindow : Window
             status.KuruluVersiyon ?? T("UnknownVersion"),
             status.GuncelVersiyon ?? T("UnknownVersion"),
             sizeBytes,
-            mandatoryAlreadyDetected: false,
-            optionalAllowed: true);
+            mandatory: false,
+            allowSkip: true);
     }
 
     private async void RegisterButton_Click(object sender, RoutedEventArgs e)
@@ -1083,7 +1083,7 @@ public partial class MainWindow : Window
                         SetStatus(msg);
                     }
                 }),
-                parentWindow: null,
+                hideSplash: null,
                 profile: profile);
 
             // A result is applied only if this run was not superseded and the same profile is

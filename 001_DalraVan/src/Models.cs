@@ -24,3 +24,11 @@ public sealed record UpdateProgressReport(
     double SpeedBytesPerSecond = 0,
     string? CurrentFileName = null
 );
+
+public enum UpdateStage
+{
+    Downloading,
+    VerifyingStaged,
+    Installing,
+    Finalizing
+}

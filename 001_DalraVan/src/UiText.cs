@@ -240,3 +240,9 @@ internal static class UiText
         return language == LauncherLanguage.Turkish ? value.Turkish : value.English;
     }
 }
+
+internal enum LauncherLanguage
+{
+    Turkish,
+    English
+}
