@@ -55,7 +55,8 @@ internal sealed class TestSigner
     /// Writes a signed game release into folder: the payload files, manifest.json and
     /// manifest.sig.
     /// </summary>
-    public void WriteGameRelease(string folder, string gameCode, string version, IReadOnlyDictionary<string, string> files)
+    public void WriteGameRelease(string folder, string gameCode, string version, IReadOnlyDictionary<string, string> files,
+        string minLauncherVersion = "0.1.0")
     {
         foreach (var (path, content) in files)
             WriteFile(folder, path, Encoding.UTF8.GetBytes(content));
@@ -65,7 +66,7 @@ internal sealed class TestSigner
             gameCode,
             platform = "win-x64",
             version,
-            minLauncherVersion = "0.1.0",
+            minLauncherVersion,
             files = files.Select(f => new { path = f.Key, size = Encoding.UTF8.GetByteCount(f.Value), sha256 = Sha256(Encoding.UTF8.GetBytes(f.Value)) })
         });
         WriteFile(folder, "manifest.json", manifest);
