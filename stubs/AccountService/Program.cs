@@ -127,7 +127,7 @@ internal sealed class AccountStore(IConfiguration configuration)
     }
 
     public IResult Status(HttpRequest http, string gameCode)
-        => WithMembership(http, gameCode, (_, membership) =>
+        => WithMembership(http, gameCode, membership =>
         {
             var current = configuration[$"Games:{gameCode}:CurrentVersion"] ?? "1.0.0";
             var mandatory = configuration.GetValue($"Games:{gameCode}:Mandatory", false);
@@ -150,7 +150,7 @@ internal sealed class AccountStore(IConfiguration configuration)
         });
 
     public IResult SetLanguage(HttpRequest http, string gameCode, string? languageCode)
-        => WithMembership(http, gameCode, (_, membership) =>
+        => WithMembership(http, gameCode, membership =>
         {
             var language = NormalizeLanguage(languageCode);
             if (language is null)
@@ -160,22 +160,15 @@ internal sealed class AccountStore(IConfiguration configuration)
         });
 
     public IResult Join(HttpRequest http, string gameCode, string? languageCode)
-    {
-        lock (_gate)
+        => WithAccount(http, gameCode, account =>
         {
-            var account = Authenticate(http);
-            if (account is null)
-                return Error(401, "UNAUTHORIZED", "The access token is missing, unknown or expired.");
-            if (!GameCodes.Contains(gameCode))
-                return Error(404, "GAME_NOT_FOUND", "Unknown game.");
             if (!account.Games.ContainsKey(gameCode))
                 account.Games[gameCode] = new Membership { Language = NormalizeLanguage(languageCode) ?? "tr" };
             return Results.Ok(new { code = "MEMBERSHIP_ACTIVE" });
-        }
-    }
+        });
 
     public IResult ReportInstalledVersion(HttpRequest http, string gameCode, string? installedVersion)
-        => WithMembership(http, gameCode, (_, membership) =>
+        => WithMembership(http, gameCode, membership =>
         {
             if (string.IsNullOrWhiteSpace(installedVersion))
                 return Error(400, "MISSING_FIELDS", "The installed version is required.");
@@ -184,26 +177,27 @@ internal sealed class AccountStore(IConfiguration configuration)
         });
 
     public IResult ReportLastPlayed(HttpRequest http, string gameCode)
-        => WithMembership(http, gameCode, (_, membership) =>
+        => WithMembership(http, gameCode, membership =>
         {
             membership.LastPlayedAt = DateTimeOffset.UtcNow;
             return Results.Ok(new { code = "LAST_PLAYED_SAVED" });
         });
 
-    private IResult WithMembership(HttpRequest http, string gameCode, Func<Account, Membership, IResult> action)
+    private IResult WithAccount(HttpRequest http, string gameCode, Func<Account, IResult> action)
     {
         lock (_gate)
         {
             var account = Authenticate(http);
             if (account is null)
                 return Error(401, "UNAUTHORIZED", "The access token is missing, unknown or expired.");
-            if (!GameCodes.Contains(gameCode))
-                return Error(404, "GAME_NOT_FOUND", "Unknown game.");
-            return account.Games.TryGetValue(gameCode, out var membership)
-                ? action(account, membership)
-                : Error(403, "USER_GAME_NOT_FOUND", "This account is not a member of the game.");
+            return GameCodes.Contains(gameCode) ? action(account) : Error(404, "GAME_NOT_FOUND", "Unknown game.");
         }
     }
+
+    private IResult WithMembership(HttpRequest http, string gameCode, Func<Membership, IResult> action)
+        => WithAccount(http, gameCode, account => account.Games.TryGetValue(gameCode, out var membership)
+            ? action(membership)
+            : Error(403, "USER_GAME_NOT_FOUND", "This account is not a member of the game."));
 
     private Account? Authenticate(HttpRequest http)
     {
