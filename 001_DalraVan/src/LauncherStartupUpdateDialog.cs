@@ -481,7 +481,7 @@ internal static class LauncherStartupUpdateDialog
         };
     }
 
-    internal static Button CreatePrimaryButton(string content, double width)
+    private static Button CreatePrimaryButton(string content, double width)
     {
         return new Button
         {
@@ -514,5 +514,5 @@ internal static class LauncherStartupUpdateDialog
     /// <summary>
     /// Shows one decimal in the current culture, so 1_572_864 bytes gives "1.5 MB".
     /// </summary>
-    internal static string FormatMb(long bytes) => $"{bytes / 1_048_576.0:F1} MB";
+    private static string FormatMb(long bytes) => $"{bytes / 1_048_576.0:F1} MB";
 }
