@@ -13,10 +13,8 @@ internal sealed class TempDir : IDisposable
 
     public string Write(string relativePath, byte[] content)
     {
-        var full = System.IO.Path.Combine(Path, relativePath);
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(full)!);
-        File.WriteAllBytes(full, content);
-        return full;
+        TestSigner.WriteFile(Path, relativePath, content);
+        return System.IO.Path.Combine(Path, relativePath);
     }
 
     public void Dispose()
