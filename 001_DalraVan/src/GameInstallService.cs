@@ -432,20 +432,29 @@ internal sealed class GameInstallService : IDisposable
         int maximumBytes,
         CancellationToken cancellationToken)
     {
-        using var response = await _httpClient.GetAsync(
-            uri,
-            HttpCompletionOption.ResponseContentRead,
-            cancellationToken).ConfigureAwait(false);
+        try
+        {
+            using var response = await _httpClient.GetAsync(
+                uri,
+                HttpCompletionOption.ResponseContentRead,
+                cancellationToken).ConfigureAwait(false);
 
-        // Any non-2xx status becomes InvalidDataException. This includes 3xx from the default
-        // client, which does not follow redirects.
-        if (!response.IsSuccessStatusCode)
-            throw new InvalidDataException($"Metadata download failed (stage=manifest, http={(int)response.StatusCode}, url={uri})");
+            // Any non-2xx status becomes InvalidDataException. This includes 3xx from the default
+            // client, which does not follow redirects.
+            if (!response.IsSuccessStatusCode)
+                throw new InvalidDataException($"Metadata download failed (stage=manifest, http={(int)response.StatusCode}, url={uri})");
 
-        var bytes = await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
-        if (bytes.Length == 0 || bytes.Length > maximumBytes)
-            throw new InvalidDataException($"Metadata response invalid (stage=manifest, url={uri})");
-        return bytes;
+            var bytes = await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
+            if (bytes.Length == 0 || bytes.Length > maximumBytes)
+                throw new InvalidDataException($"Metadata response invalid (stage=manifest, url={uri})");
+            return bytes;
+        }
+        catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            // With the token not cancelled, this is the connect or client timeout, so it is
+            // reported as a failed download rather than a user cancel.
+            throw new InvalidDataException($"Metadata download timed out (stage=manifest, url={uri})", exception);
+        }
     }
 
     private async Task DownloadFileAsync(

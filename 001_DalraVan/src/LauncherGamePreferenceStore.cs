@@ -42,7 +42,8 @@ internal sealed class LauncherGamePreferenceStore
     {
         try
         {
-            var all = Load();
+            // A file that cannot be read or parsed is left as it is rather than overwritten.
+            var all = Load(throwOnFailure: true);
             // Stored in UTC with the round-trip "O" format, which DateTimeOffset.TryParse reads
             // back without loss.
             all[NormalizeKey(gameCode)] = playedUtc.ToUniversalTime().ToString("O");
@@ -72,7 +73,7 @@ internal sealed class LauncherGamePreferenceStore
             .ToList();
     }
 
-    private Dictionary<string, string> Load()
+    private Dictionary<string, string> Load(bool throwOnFailure = false)
     {
         try
         {
@@ -81,13 +82,14 @@ internal sealed class LauncherGamePreferenceStore
 
             var raw = File.ReadAllText(_filePath);
             // Keys compare case-insensitively. A file holding both "abc" and "ABC" makes the copy
-            // throw, and like any read or parse failure that yields an empty map.
+            // throw, and like any read or parse failure that yields an empty map unless
+            // throwOnFailure is set.
             var parsed = JsonSerializer.Deserialize<Dictionary<string, string>>(raw, JsonOptions);
             return parsed is null
                 ? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 : new Dictionary<string, string>(parsed, StringComparer.OrdinalIgnoreCase);
         }
-        catch (Exception)
+        catch (Exception) when (!throwOnFailure)
         {
             return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         }

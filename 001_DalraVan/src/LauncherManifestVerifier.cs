@@ -208,9 +208,24 @@ internal static class LauncherManifestVerifier
     {
         // Unlike the manifest, the envelope is decoded with replacement: invalid bytes become
         // U+FFFD instead of throwing here.
+        // An envelope that is not a JSON object is a signature failure like any other.
         var envelopeJson = Encoding.UTF8.GetString(signatureEnvelopeBytes);
-        using var envelopeDoc = JsonDocument.Parse(envelopeJson, StrictJsonOptions);
+        JsonDocument envelopeDoc;
+        try
+        {
+            envelopeDoc = JsonDocument.Parse(envelopeJson, StrictJsonOptions);
+        }
+        catch (JsonException ex)
+        {
+            throw new CryptographicException("Imza zarfi JSON olarak cozulemedi.", ex);
+        }
+
+        using var envelopeScope = envelopeDoc;
         var envelopeRoot = envelopeDoc.RootElement;
+        if (envelopeRoot.ValueKind != JsonValueKind.Object)
+        {
+            throw new CryptographicException("Imza zarfi bir JSON nesnesi degil.");
+        }
 
         var algorithm = GetRequiredString(envelopeRoot, "algorithm");
         if (!string.Equals(algorithm, "RSA-PSS-SHA256", StringComparison.Ordinal))

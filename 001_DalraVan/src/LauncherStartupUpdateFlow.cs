@@ -55,9 +55,9 @@ namespace DalraVan
                     }
                     catch (OperationCanceledException ex)
                     {
-                        // The outer token tells caller cancellation apart from the 90 s timer, but
-                        // only for the log. Both become an ApiTimeout result and lead to the
-                        // prompt rather than ending the loop.
+                        // The outer token tells caller cancellation apart from the 90 s timer.
+                        // Caller cancellation ends the flow; the timer becomes an ApiTimeout
+                        // result and leads to the prompt rather than ending the loop.
                         LauncherUpdateService.WriteUpdateCheckLog(
                             cancellationToken.IsCancellationRequested ? "cancelled" : "timeout",
                             ManifestUrl,
@@ -65,6 +65,7 @@ namespace DalraVan
                             (long)CheckTimeout.TotalMilliseconds,
                             ex.GetType().Name,
                             ex.Message);
+                        cancellationToken.ThrowIfCancellationRequested();
                         check = new LauncherUpdateServerCheckResult(
                             false,
                             currentVersion,

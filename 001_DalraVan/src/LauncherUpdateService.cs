@@ -285,7 +285,8 @@ internal sealed class LauncherUpdateService : IDisposable
 
             return new LauncherStagingResult(true, stagedDir, completedFiles, "LauncherUpdateStarting", null);
         }
-        catch (OperationCanceledException)
+        // Only the caller's token means a cancel; a client timeout falls through to a failed download.
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             try { if (Directory.Exists(stagedDir)) Directory.Delete(stagedDir, recursive: true); } catch { }
             return new LauncherStagingResult(false, stagedDir, 0, "UpdateCancelled", "Guncelleme indirme islemi iptal edildi.");

@@ -333,13 +333,17 @@ public partial class MainWindow : Window
 
         if (!TryGetGameInstallDirectory(out var installRoot))
         {
+            UpdateProgressPanel.Visibility = Visibility.Collapsed;
             return;
         }
 
         SetBusy(true);
         try
         {
-            if (!await CheckGameAccessAsync())
+            // A required update withholds launch permission, so the check's false result stops
+            // the update only when it did not end on RequiredUpdate.
+            if (!await CheckGameAccessAsync() &&
+                !string.Equals(_gameAccessStatusKey, "RequiredUpdate", StringComparison.Ordinal))
             {
                 return;
             }

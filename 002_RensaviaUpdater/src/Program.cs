@@ -42,7 +42,9 @@ namespace RensaviaUpdater
                 string logDir = Path.Combine(parameters.TargetDir, ".rensavia-update");
                 try
                 {
-                    if (!Directory.Exists(logDir))
+                    // A missing target is not created here; the engine refuses it, and the log
+                    // then reaches the console only.
+                    if (Directory.Exists(parameters.TargetDir) && !Directory.Exists(logDir))
                     {
                         Directory.CreateDirectory(logDir);
                     }
