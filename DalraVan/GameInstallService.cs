@@ -183,7 +183,7 @@ internal sealed class GameInstallService : IDisposable
 
             // Holds only the downloaded files, so the staged validation does not expect intact
             // files that were never put in staging.
-            var downloaded_manifest = new VerifiedGameManifest(
+            var downloadedManifest = new VerifiedGameManifest(
                 manifest.GameCode,
                 manifest.Platform,
                 manifest.Version,
@@ -203,7 +203,7 @@ internal sealed class GameInstallService : IDisposable
             // installed files untouched.
             await SignedManifestVerifier.ValidatePayloadFilesAsync(
                 stagingRoot,
-                downloaded_manifest,
+                downloadedManifest,
                 cancellationToken).ConfigureAwait(false);
 
             progress?.Report(new UpdateProgressReport(UpdateStage.Installing, totalBytes, totalBytes, 0, totalFiles, 0, null));

@@ -88,8 +88,7 @@ internal static class GameInstallStartupFlow
         var progress = new Progress<UpdateProgressReport>(report =>
             window.Report(report, commonDownloadMessage));
 
-        // ConfigureAwait(true) resumes on the UI thread, which the WPF window calls after this
-        // need.
+        // ConfigureAwait(true) resumes on the UI thread, which the window calls below need.
         var installResult = await installer.InstallAsync(gameDir, progress, cancellationToken)
             .ConfigureAwait(true);
 

@@ -406,9 +406,9 @@ internal static class LauncherStartupUpdateDialog
         return window;
     }
 
-    internal static StackPanel CreateRootPanel(Window window, out Border root)
+    internal static StackPanel CreateRootPanel(Window window, out Border border)
     {
-        root = new Border
+        border = new Border
         {
             Background = new SolidColorBrush(Color.FromRgb(0x0B, 0x0E, 0x14)),
             BorderBrush = new SolidColorBrush(Color.FromRgb(0x29, 0x30, 0x3C)),

@@ -161,7 +161,7 @@ namespace DalraVan
                     // rejects case-insensitive duplicate paths, so at most one entry can match.
                     foreach (var file in manifest.Files)
                     {
-                        if (string.Equals(file.RelativePath, "RensaviaUpdater.exe", StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(file.RelativePath, LauncherUpdateCoordinator.UpdaterExecutableName, StringComparison.OrdinalIgnoreCase))
                         {
                             updaterFile = file;
                             break;
@@ -262,7 +262,7 @@ namespace DalraVan
 
                     // The target is always DalraVan.exe in the launcher directory, regardless of
                     // the running executable's file name.
-                    var targetLauncherPath = Path.Combine(launcherDir, "DalraVan.exe");
+                    var targetLauncherPath = Path.Combine(launcherDir, LauncherUpdateCoordinator.LauncherExecutableName);
                     setStatus(language == LauncherLanguage.Turkish
                         ? "Launcher yeniden başlatılıyor..."
                         : "Restarting launcher...");
@@ -303,7 +303,7 @@ namespace DalraVan
         {
             // Keys not listed, including "LauncherUpdateCheckFailed", fall back to the generic
             // text. Every message gets the blocking sentence after a blank line.
-            var base_ = check.MessageKey switch
+            var baseMessage = check.MessageKey switch
             {
                 "LauncherUpdateServerUnavailable" => language == LauncherLanguage.Turkish
                     ? "Güncelleme sunucusuna erişilemiyor veya manifest indirilemedi."
@@ -332,7 +332,7 @@ namespace DalraVan
                 ? "Güvenlik nedeniyle güncelleme kontrolü tamamlanmadan giriş yapılamaz."
                 : "For security reasons, you cannot sign in until the update check completes.";
 
-            return base_ + Environment.NewLine + Environment.NewLine + blocker;
+            return baseMessage + Environment.NewLine + Environment.NewLine + blocker;
         }
     }
 }

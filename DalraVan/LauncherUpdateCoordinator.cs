@@ -68,10 +68,10 @@ internal static class LauncherUpdateCoordinator
             : ResolveLauncherDirectory();
 
         // 1. Beklenen nihai yerleşim
-        var candidate1 = Path.Combine(baseDir, UpdaterExecutableName);
-        if (File.Exists(candidate1))
+        var candidate = Path.Combine(baseDir, UpdaterExecutableName);
+        if (File.Exists(candidate))
         {
-            return candidate1;
+            return candidate;
         }
 
         // 2. Repo/publish debug-release çıktı yolları (üst dizinlerde arama)

@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         // resolving for the current profile fails.
         _gameInstallDirectory = ResolveGameInstallDirectory();
 
-        // LAUNCHER-001: Load saved preferences
+        // Load saved preferences
         var loadResult = _preferenceStore.LoadWithState();
         var preference = loadResult.Preference;
         // Only a preference actually read from storage counts as confirmed. Defaults do not, so
@@ -373,7 +373,7 @@ public partial class MainWindow : Window
                 // if the player continues. Declining allows launch on the current files and
                 // reports UpdatePostponed.
                 SetBusy(false);
-                var continueToFiles = await ConfirmOptionalUpdateAsync(status, installRoot!);
+                var continueToFiles = await ConfirmOptionalUpdateAsync(status, installRoot);
                 if (!continueToFiles)
                 {
                     _gameLaunchAllowed = true;
@@ -413,7 +413,7 @@ public partial class MainWindow : Window
             try
             {
                 using var coordinator = new GameUpdateCoordinator(
-                    installRoot!,
+                    installRoot,
                     config,
                     profile: _gameProfile);
                 // Progress<T> captures the UI SynchronizationContext here, so ApplyUpdateProgress
@@ -445,7 +445,7 @@ public partial class MainWindow : Window
                     }
 
                     _latestGameStatus = currentStatus.Status;
-                    var verification = await VerifyLocalIntegrityAsync(installRoot!);
+                    var verification = await VerifyLocalIntegrityAsync(installRoot);
                     _localIntegrityOk = verification.Complete;
                     if (!verification.Complete)
                     {
@@ -2457,7 +2457,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// LAUNCHER-003: Drag the frameless window by holding the top header bar.
+    /// Drag the frameless window by holding the top header bar.
     /// DragMove only works as a direct response to a mouse-button press, so it
     /// is wired from the header panel itself.
     /// </summary>

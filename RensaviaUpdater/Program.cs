@@ -738,7 +738,7 @@ namespace RensaviaUpdater
         /// deleted or restored, or whose backup is missing, makes the result false
         /// (ExitUpdateFailedRollbackFailed). The process continues with the remaining files.
         /// </summary>
-        private bool PerformRollback(string targetDir, Dictionary<string, string> backedUpFiles, List<string> createdFiles)
+        private bool PerformRollback(string targetDir, Dictionary<string, string> backupMap, List<string> createdFiles)
         {
             _logger.LogWarning("ROLLBACK (Geri Alma) islemi baslatiliyor...");
             bool fullSuccess = true;
@@ -762,7 +762,7 @@ namespace RensaviaUpdater
             }
 
             // 2. Restore backed up files
-            foreach (var kvp in backedUpFiles)
+            foreach (var kvp in backupMap)
             {
                 string targetFilePath = kvp.Key;
                 string backupFilePath = kvp.Value;
