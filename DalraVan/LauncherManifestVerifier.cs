@@ -64,9 +64,7 @@ internal static class LauncherManifestVerifier
 
         if (signatureEnvelopeBytes.IsEmpty || signatureEnvelopeBytes.Length > MaximumSignatureEnvelopeBytes)
         {
-            // The 16 KB here is written out rather than derived from
-            // MaximumSignatureEnvelopeBytes, so the two must be kept in step by hand.
-            throw new InvalidDataException("Imza zarfi bos veya 16 KB sinirini asiyor.");
+            throw new InvalidDataException($"Imza zarfi bos veya {MaximumSignatureEnvelopeBytes / 1024} KB sinirini asiyor.");
         }
 
         // The signature is checked over the raw bytes before any decoding or parsing. The JSON
@@ -103,9 +101,9 @@ internal static class LauncherManifestVerifier
         }
 
         var productCode = GetRequiredString(root, "productCode");
-        if (!string.Equals(productCode, "DalraVan", StringComparison.Ordinal))
+        if (!string.Equals(productCode, LauncherManifest.ExpectedProductCode, StringComparison.Ordinal))
         {
-            throw new InvalidDataException($"Gecersiz ProductCode: '{productCode}'. Beklenen: 'DalraVan'.");
+            throw new InvalidDataException($"Gecersiz ProductCode: '{productCode}'. Beklenen: '{LauncherManifest.ExpectedProductCode}'.");
         }
 
         var version = GetRequiredString(root, "version");
@@ -140,9 +138,9 @@ internal static class LauncherManifestVerifier
         // The manifest must name the same algorithm the envelope had to carry. A mismatch is
         // refused even though the signature already passed.
         var signatureAlgorithm = GetRequiredString(root, "signatureAlgorithm");
-        if (!string.Equals(signatureAlgorithm, "RSA-PSS-SHA256", StringComparison.Ordinal))
+        if (!string.Equals(signatureAlgorithm, LauncherManifest.ExpectedSignatureAlgorithm, StringComparison.Ordinal))
         {
-            throw new InvalidDataException($"Desteklenmeyen signatureAlgorithm: '{signatureAlgorithm}'. Beklenen: 'RSA-PSS-SHA256'.");
+            throw new InvalidDataException($"Desteklenmeyen signatureAlgorithm: '{signatureAlgorithm}'. Beklenen: '{LauncherManifest.ExpectedSignatureAlgorithm}'.");
         }
 
         if (!root.TryGetProperty("files", out var filesEl) || filesEl.ValueKind != JsonValueKind.Array)
@@ -228,7 +226,7 @@ internal static class LauncherManifestVerifier
         }
 
         var algorithm = GetRequiredString(envelopeRoot, "algorithm");
-        if (!string.Equals(algorithm, "RSA-PSS-SHA256", StringComparison.Ordinal))
+        if (!string.Equals(algorithm, LauncherManifest.ExpectedSignatureAlgorithm, StringComparison.Ordinal))
         {
             throw new CryptographicException($"Gecersiz veya desteklenmeyen imza algoritmasi: {algorithm}");
         }

@@ -177,7 +177,7 @@ internal sealed class LauncherUpdateService : IDisposable
         IProgress<LauncherDownloadProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        var stagedDir = Path.Combine(targetDir, ".rensavia-update", "staged");
+        var stagedDir = Path.Combine(targetDir, LauncherUpdateCoordinator.StateDirectoryName, LauncherUpdateCoordinator.StagingDirectoryName);
 
         // Runs before anything is deleted, so a read-only target is left untouched.
         var permResult = LauncherUpdateCoordinator.CheckDirectoryWritePermission(targetDir);
